@@ -64,7 +64,7 @@ namespace HostGreatWizard.Example {
                 case "hurt": Player(arg).playerHealth.Hurt((int)Number(words, 2), false); World.Run(World.Frame); break;
                 case "multiplayer": World.GoMultiplayer(); World.Run(World.Frame); break;
                 case "guestgrab":
-                    var carrier = UnityEngine.Object.FindObjectsOfType<ItemStaff>().FirstOrDefault(staff => staff.transform.localScale.x < 0.01f);
+                    var carrier = UnityEngine.Object.FindObjectsOfType<ItemStaff>().FirstOrDefault(staff => !staff.enabled);
                     output.WriteLine(carrier ? "guest grab of the staff carrier: " + (World.Guest.physGrabber.Grab(carrier.GetComponent<PhysGrabObject>()) ? "held" : "refused") : "no staff carrier");
                     World.Run(World.Frame); break;
                 case "losehost": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerList.First(player => player.NickName == "Guest")); World.Run(World.Frame); break;
