@@ -9,12 +9,9 @@ public class EnemyParent : MonoBehaviour {
 public class Enemy : MonoBehaviour {
     public bool HasHealth;
     public Transform CenterTransform;
-    public Vector3 investigatePoint;
-    public int investigations;
     private void Awake() { HasHealth = GetComponent<EnemyHealth>(); }
     public Vector3 Center { get { return CenterTransform ? CenterTransform.position : transform.position; } }
     public bool Alive { get { var health = GetComponent<EnemyHealth>(); return gameObject.activeInHierarchy && (!health || !health.dead); } }
-    public void Investigate(Vector3 point) { investigatePoint = point; investigations++; }
     // Spawns an enemy the way the level's enemy director does: a spawned parent holding the body, whose
     // center sits one unit up.
     public static Enemy Spawn(string name, Vector3 position, int health) {
@@ -22,8 +19,7 @@ public class Enemy : MonoBehaviour {
         parent.transform.position = position;
         var body = new GameObject(name);
         body.transform.SetParent(parent.transform, false);
-        var enemyHealth = body.AddComponent<EnemyHealth>();
-        enemyHealth.health = enemyHealth.healthCurrent = health;
+        body.AddComponent<EnemyHealth>().healthCurrent = health;
         var enemy = body.AddComponent<Enemy>();
         var center = new GameObject("Center");
         center.transform.SetParent(body.transform, false);
@@ -37,13 +33,13 @@ public class Enemy : MonoBehaviour {
 }
 
 public class EnemyHealth : MonoBehaviour {
-    public int health = 100, healthCurrent = 100, hurtCount;
+    public int healthCurrent = 100;
     public bool dead, deadImpulse;
     private void Awake() { var enemy = GetComponent<Enemy>(); if (enemy) enemy.HasHealth = true; }
     // Damage lowers the current health; at zero the enemy dies, and on its next frame it despawns.
     public void Hurt(int damage, Vector3 hurtDirection) {
         if (dead) return;
-        if (damage > 0) { healthCurrent = Mathf.Max(0, healthCurrent - damage); hurtCount++; }
+        if (damage > 0) healthCurrent = Mathf.Max(0, healthCurrent - damage);
         if (healthCurrent > 0) return;
         dead = deadImpulse = true;
         Debug.Log(name + " died.");

@@ -7,11 +7,10 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 public class Item : ScriptableObject {
-    public string itemName;
     public PrefabRef prefab;
     public static Item Create(string itemName, GameObject prefab, string resourcePath) {
         var item = CreateInstance<Item>();
-        item.name = item.itemName = itemName; item.prefab = new PrefabRef(prefab, resourcePath);
+        item.name = itemName; item.prefab = new PrefabRef(prefab, resourcePath);
         return item;
     }
 }
@@ -33,11 +32,8 @@ public class MapCustom : MonoBehaviour { public bool autoAdd = true; }
 
 public class ItemDrone : MonoBehaviour {
     public ParticleSystem teleportParticles;
-    public int teleportFlashes;
-    public Vector3 lastFlashFrom, lastFlashTo;
-    // Draws the teleport flash from one point to the other.
+    // Draws the teleport flash at the destination.
     public void TeleportEffectRPC(Vector3 from, Vector3 to, PhotonMessageInfo info) {
-        teleportFlashes++; lastFlashFrom = from; lastFlashTo = to;
         if (!teleportParticles) return;
         teleportParticles.transform.position = to;
         teleportParticles.Play(true);
@@ -49,15 +45,11 @@ public abstract class ItemStaff : MonoBehaviour {
     public PrefabRef projectilePrefab;
     public ParticleSystem chargeParticles, loadedParticles;
     public Sound soundChargeStart = new Sound(), soundChargeFull = new Sound(), soundChargeLoop = new Sound(), soundLoadedLoop = new Sound(), soundLoadedLowLoop = new Sound();
-    public int shotsFired;
     private void Update() {
-        var physGrabObject = GetComponent<PhysGrabObject>();
-        if (physGrabObject && physGrabObject.grabbedLocal && InputManager.instance && InputManager.instance.KeyDown(InputKey.Interact)) Fire();
-    }
-    public SlowProjectile Fire() {
-        var physGrabObject = GetComponent<PhysGrabObject>();
-        if (projectilePrefab == null || !projectilePrefab.IsValid() || !physGrabObject || !physGrabObject.grabbed) return null;
-        var holder = physGrabObject.lastPlayerGrabbing;
+        var grab = GetComponent<PhysGrabObject>();
+        if (!grab || !grab.grabbedLocal || !InputManager.instance || !InputManager.instance.KeyDown(InputKey.Interact)) return;
+        if (projectilePrefab == null || !projectilePrefab.IsValid() || !grab.grabbed) return;
+        var holder = grab.lastPlayerGrabbing;
         var camera = holder && holder.physGrabber ? holder.physGrabber.playerCamera : null;
         Vector3 direction = camera ? camera.transform.forward : transform.forward;
         var spawned = Object.Instantiate(projectilePrefab.Prefab, transform.position + direction * 0.5f, Quaternion.LookRotation(direction));
@@ -66,29 +58,24 @@ public abstract class ItemStaff : MonoBehaviour {
         if (view && SemiFunc.IsMultiplayer()) view.ViewID = PhotonNetwork.AllocateViewID();
         var projectile = spawned.GetComponent<SlowProjectile>();
         projectile.playerCausingHurt = holder;
-        Prepare(projectile);
+        if (this is ItemStaffVoid staff) projectile.prefabToInstantiateOnHit = staff.onHitPrefab;
         projectile.SetSpawner(gameObject);
         projectile.Launch(direction);
         soundChargeFull.Play(transform.position);
-        shotsFired++;
-        return projectile;
     }
-    protected virtual void Prepare(SlowProjectile projectile) {}
 }
 public class ItemStaffTorque : ItemStaff {}
 public class ItemStaffZeroGravity : ItemStaff {}
 public class ItemStaffVoid : ItemStaff {
     public PrefabRef onHitPrefab;
     public ParticleSystem activeParticles;
-    protected override void Prepare(SlowProjectile projectile) { projectile.prefabToInstantiateOnHit = onHitPrefab; }
 }
 
 [Serializable]
 public class Sound {
     public AudioClip[] Sounds;
     public AudioSource Source;
-    public float Volume = 0.5f, Pitch = 1f, SpatialBlend = 1f, Doppler = 1f, OffscreenVolume = 1f, OffscreenFalloff = 1f;
-    public float FalloffDistance = 15f;
+    public float Volume = 0.5f, Pitch = 1f, SpatialBlend = 1f, Doppler = 1f, OffscreenVolume = 1f, OffscreenFalloff = 1f, FalloffDistance = 15f;
     private float loopFade;
     public static void CopySound(Sound from, Sound to) {
         to.Sounds = from.Sounds; to.Source = from.Source; to.Volume = from.Volume; to.Pitch = from.Pitch; to.SpatialBlend = from.SpatialBlend;
@@ -134,17 +121,15 @@ public class Sound {
     }
 }
 
-// Shows its prompt while the local player stands within radius; the prompt stays up a moment after.
+// Shows its prompt while the local player stands within 2 units; the prompt stays up 0.25 s after.
 public class InfoTextTrigger : MonoBehaviour {
     public string infoText = "[interact] to use";
-    public float radius = 2f, displayTime = 0.25f;
     private bool active;
     private string infoTextLocalized;
     private float timer;
-    public string ShownText { get { return active ? infoTextLocalized : null; } }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Activate() {
-        active = true; timer = displayTime;
+        active = true; timer = 0.25f;
         string key = InputManager.instance ? InputManager.instance.KeyName(InputKey.Interact) : "interact";
         infoTextLocalized = (infoText ?? "").Replace("[interact]", "[" + key + "]");
     }
@@ -152,7 +137,7 @@ public class InfoTextTrigger : MonoBehaviour {
     private void Update() {
         if (active && (timer -= Time.deltaTime) <= 0) { active = false; infoTextLocalized = null; }
         var player = PlayerAvatar.instance;
-        if (player && !player.deadSet && Vector3.Distance(player.transform.position, transform.position) <= radius) Activate();
+        if (player && !player.deadSet && Vector3.Distance(player.transform.position, transform.position) <= 2f) Activate();
     }
 }
 

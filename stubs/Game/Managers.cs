@@ -17,19 +17,17 @@ public enum LevelType { Menu, Lobby, Shop, Level }
 
 public class RunManager : MonoBehaviour {
     public static RunManager instance;
-    public string levelName = "Main Menu";
     public LevelType levelType = LevelType.Menu;
     public int levelsLoaded;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     // Replaces the level generator, so the new level generates on its first frame and the director
     // goes back to loading until it has.
-    public LevelGenerator ChangeLevel(string name, LevelType type) {
-        levelName = name; levelType = type; levelsLoaded++;
+    public void ChangeLevel(string name, LevelType type) {
+        levelType = type; levelsLoaded++;
         if (LevelGenerator.Instance) Destroy(LevelGenerator.Instance.gameObject);
-        var generator = new GameObject("Level Generator " + name).AddComponent<LevelGenerator>();
+        new GameObject("Level Generator " + name).AddComponent<LevelGenerator>();
         if (GameDirector.instance) GameDirector.instance.currentState = GameDirector.gameState.Load;
-        return generator;
     }
 }
 
@@ -54,26 +52,23 @@ public class GameDirector : MonoBehaviour {
     }
 }
 
+// Menu toggles the escape menu; Chat toggles the chat box.
 public class MenuManager : MonoBehaviour {
     public enum MenuState { Open, Closed }
     public static MenuManager instance;
-    public MenuState currentMenuState = MenuState.Closed;
-    public string currentPage;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void PageOpen(string page) { currentPage = page; currentMenuState = MenuState.Open; }
-    public void PageCloseAll() { currentPage = null; currentMenuState = MenuState.Closed; }
+    public MenuState currentMenuState = MenuState.Closed;
     private void Update() {
-        if (!InputManager.instance || !InputManager.instance.KeyDown(InputKey.Menu)) return;
-        if (currentMenuState == MenuState.Open) PageCloseAll(); else PageOpen("Escape");
+        if (InputManager.instance && InputManager.instance.KeyDown(InputKey.Menu)) currentMenuState = currentMenuState == MenuState.Open ? MenuState.Closed : MenuState.Open;
     }
 }
 
 public class ChatManager : MonoBehaviour {
     public static ChatManager instance;
-    public bool chatActive;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
+    public bool chatActive;
     private void Update() { if (InputManager.instance && InputManager.instance.KeyDown(InputKey.Chat)) chatActive = !chatActive; }
 }
 
@@ -100,26 +95,18 @@ public enum InputKey { Jump, Interact, Grab, Crouch, Sprint, Tumble, Rotate, Map
 
 public class InputManager : MonoBehaviour {
     public static InputManager instance;
-    public Dictionary<InputKey, InputAction> inputActions = new Dictionary<InputKey, InputAction>();
+    private readonly Dictionary<InputKey, InputAction> inputActions = new Dictionary<InputKey, InputAction>();
     private void Awake() {
         instance = this;
-        Bind(InputKey.Jump, "<Keyboard>/space", "<Gamepad>/buttonSouth");
-        Bind(InputKey.Interact, "<Keyboard>/e", "<Gamepad>/buttonWest");
-        Bind(InputKey.Grab, "<Mouse>/leftButton", "<Gamepad>/rightTrigger");
-        Bind(InputKey.Crouch, "<Keyboard>/leftCtrl", "<Gamepad>/buttonEast");
-        Bind(InputKey.Sprint, "<Keyboard>/leftShift", "<Gamepad>/leftStickButton");
-        Bind(InputKey.Tumble, "<Keyboard>/q", "<Gamepad>/leftShoulder");
-        Bind(InputKey.Rotate, "<Mouse>/middleButton", "<Gamepad>/leftShoulder");
-        Bind(InputKey.Map, "<Keyboard>/tab", "<Gamepad>/selectButton");
-        Bind(InputKey.Chat, "<Keyboard>/t", "<Gamepad>/rightStickButton");
-        Bind(InputKey.Menu, "<Keyboard>/escape", "<Gamepad>/startButton");
+        foreach (var (key, keyboard, pad) in new[] { (InputKey.Jump, "<Keyboard>/space", "buttonSouth"), (InputKey.Interact, "<Keyboard>/e", "buttonWest"),
+            (InputKey.Grab, "<Mouse>/leftButton", "rightTrigger"), (InputKey.Crouch, "<Keyboard>/leftCtrl", "buttonEast"), (InputKey.Sprint, "<Keyboard>/leftShift", "leftStickButton"),
+            (InputKey.Tumble, "<Keyboard>/q", "leftShoulder"), (InputKey.Rotate, "<Mouse>/middleButton", "leftShoulder"), (InputKey.Map, "<Keyboard>/tab", "selectButton"),
+            (InputKey.Chat, "<Keyboard>/t", "rightStickButton"), (InputKey.Menu, "<Keyboard>/escape", "startButton") }) {
+            var action = inputActions[key] = new InputAction();
+            action.AddBinding(keyboard); action.AddBinding("<Gamepad>/" + pad);
+        }
     }
     private void OnDestroy() { if (instance == this) instance = null; }
-    private void Bind(InputKey key, params string[] paths) {
-        var action = new InputAction(key.ToString());
-        foreach (string path in paths) action.AddBinding(path);
-        inputActions[key] = action;
-    }
     public InputAction GetAction(InputKey key) { return inputActions.TryGetValue(key, out var action) ? action : null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool KeyDown(InputKey key) { var action = GetAction(key); return action != null && action.WasPressedThisFrame(); }
@@ -130,12 +117,8 @@ public class InputManager : MonoBehaviour {
     }
     // The key's first keyboard binding as shown in prompts, e.g. "E" for "<Keyboard>/e".
     public string KeyName(InputKey key) {
-        var action = GetAction(key);
-        if (action != null) foreach (var binding in action.bindings) {
-            string path = binding.effectivePath ?? binding.path;
-            if (path != null && path.StartsWith("<Keyboard>/")) return path.Substring(path.LastIndexOf('/') + 1).ToUpperInvariant();
-        }
-        return key.ToString();
+        string path = GetAction(key)?.bindings.Select(b => b.effectivePath).FirstOrDefault(p => p.StartsWith("<Keyboard>/"));
+        return path != null ? path.Substring(11).ToUpperInvariant() : key.ToString();
     }
 }
 
@@ -152,10 +135,8 @@ public static class SemiFunc {
         return PlayerGetList().Where(p => p.spawned && !p.deadSet && !p.isDisabled && Vector3.Distance(p.PlayerVisionTarget && p.PlayerVisionTarget.VisionTransform ? p.PlayerVisionTarget.VisionTransform.position : p.transform.position, position) <= range).ToList();
     }
     public static LayerMask LayerMaskGetVisionObstruct() { return LayerMask.GetMask("Default", "PhysGrabObject", "StaticGrabObject"); }
-    // Tells the shop that this player fired a weapon; outside the shop it is only counted.
+    // Tells the shop that this player fired a weapon.
     public static void PlayerShopKeeperShotGunHost(PlayerAvatar player) {
-        if (!player) return;
-        player.shotsReported++;
-        if (RunManager.instance && RunManager.instance.levelType == LevelType.Shop) Debug.Log("Shopkeeper saw " + player.playerName + " fire a weapon.");
+        if (player && RunManager.instance && RunManager.instance.levelType == LevelType.Shop) Debug.Log("Shopkeeper saw " + player.playerName + " fire a weapon.");
     }
 }

@@ -10,7 +10,6 @@ public class PlayerAvatar : MonoBehaviour {
     public static readonly List<PlayerAvatar> all = new List<PlayerAvatar>();
     public string playerName;
     public bool deadSet, isDisabled, spawned, isTumbling, isCrouching, isCrawling;
-    public int shotsReported;
     public PlayerDeathHead playerDeathHead;
     public PlayerVisionTarget PlayerVisionTarget;
     public PlayerLocalCamera localCamera;
@@ -31,7 +30,7 @@ public class PlayerAvatar : MonoBehaviour {
     public static PlayerAvatar Spawn(string name, Vector3 position, bool local) {
         var body = new GameObject("Player " + name);
         body.transform.position = position;
-        var view = body.AddComponent<PhotonView>(); view.ViewID = PhotonNetwork.AllocateViewID();
+        body.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID();
         var player = body.AddComponent<PlayerAvatar>();
         if (local) instance = player;
         player.playerName = name;
@@ -42,11 +41,9 @@ public class PlayerAvatar : MonoBehaviour {
         player.flashlightController = hand.AddComponent<FlashlightController>();
         player.flashlightController.FollowTransformClient = Child(hand, "Hand", Vector3.zero).transform;
         player.mapToolController = Child(body, "Map Tool", new Vector3(-0.3f, 1.1f, 0.2f)).AddComponent<MapToolController>();
-        var head = new GameObject("Death Head " + name);
-        head.AddComponent<Rigidbody>(); head.AddComponent<SphereCollider>();
-        head.AddComponent<PhysGrabObject>();
+        var head = new GameObject("Death Head " + name, typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject));
         player.playerDeathHead = head.AddComponent<PlayerDeathHead>();
-        player.playerDeathHead.Setup(player);
+        player.playerDeathHead.playerAvatar = player; player.playerDeathHead.setup = true;
         head.SetActive(false);
         player.physGrabber = body.AddComponent<PhysGrabber>();
         player.physGrabber.playerAvatar = player;
@@ -65,16 +62,21 @@ public class PlayerAvatar : MonoBehaviour {
         child.transform.localPosition = localPosition;
         return child;
     }
+    // Death leaves the head where the player fell; a revive brings the player back to the head with 1 health.
     public void PlayerDeath() {
         if (deadSet) return;
         deadSet = isDisabled = true; isTumbling = false;
         if (physGrabber) physGrabber.Release();
-        if (playerDeathHead) playerDeathHead.Trigger(transform.position + Vector3.up);
+        if (playerDeathHead) {
+            var head = playerDeathHead;
+            head.GetComponent<PhysGrabObject>().SetPositionLogic(transform.position + Vector3.up, head.transform.rotation);
+            head.gameObject.SetActive(true); head.triggered = true;
+        }
         Debug.Log(playerName + " died.");
     }
     public void Revive(bool revivedByTruck) {
         if (!deadSet) return;
-        if (playerDeathHead) { transform.position = playerDeathHead.transform.position; playerDeathHead.Reset(); }
+        if (playerDeathHead) { transform.position = playerDeathHead.transform.position; playerDeathHead.triggered = false; playerDeathHead.gameObject.SetActive(false); }
         deadSet = isDisabled = false;
         playerHealth.health = 1;
         Debug.Log(playerName + " revived" + (revivedByTruck ? " by the truck." : "."));
@@ -82,7 +84,7 @@ public class PlayerAvatar : MonoBehaviour {
 }
 
 public class PlayerHealth : MonoBehaviour {
-    public int health = 100, maxHealth = 100, healEffects;
+    public int health = 100, maxHealth = 100;
     private PlayerAvatar player;
     private void Awake() { player = GetComponent<PlayerAvatar>(); }
     public void Hurt(int damage, bool savingGrace) {
@@ -91,25 +93,12 @@ public class PlayerHealth : MonoBehaviour {
         health = savingGrace && health > 5 && damage >= health ? 1 : Mathf.Max(0, health - damage);
         if (health == 0) player.PlayerDeath();
     }
-    public void Heal(int amount, bool effect = true) {
-        if (!player || player.deadSet || amount <= 0) return;
-        health = Mathf.Min(maxHealth, health + amount);
-        if (effect) healEffects++;
-    }
-    public void HealOther(int amount, bool effect) { Heal(amount, effect); }
+    public void HealOther(int amount, bool effect) { if (player && !player.deadSet && amount > 0) health = Mathf.Min(maxHealth, health + amount); }
 }
 
 public class PlayerDeathHead : MonoBehaviour {
     public PlayerAvatar playerAvatar;
     public bool setup, triggered;
-    public void Setup(PlayerAvatar avatar) { playerAvatar = avatar; setup = true; }
-    public void Trigger(Vector3 position) {
-        var physGrabObject = GetComponent<PhysGrabObject>();
-        if (physGrabObject) physGrabObject.SetPositionLogic(position, transform.rotation); else transform.position = position;
-        gameObject.SetActive(true);
-        triggered = true;
-    }
-    public void Reset() { triggered = false; gameObject.SetActive(false); }
 }
 
 public class PlayerVisionTarget : MonoBehaviour {
@@ -132,13 +121,12 @@ public class MapToolController : MonoBehaviour {
     }
 }
 
+// Counts down the input lock; Tumble toggles tumbling and Interact uses a cosmetic machine within reach.
 public class PlayerController : MonoBehaviour {
     public static PlayerController instance;
     public float InputDisableTimer;
-    public float interactRange = 2.5f;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void InputDisable(float time) { InputDisableTimer = Mathf.Max(InputDisableTimer, time); }
     private void Update() {
         if (InputDisableTimer > 0) InputDisableTimer = Mathf.Max(0, InputDisableTimer - Time.deltaTime);
         var player = PlayerAvatar.instance; var input = InputManager.instance;
@@ -146,26 +134,20 @@ public class PlayerController : MonoBehaviour {
         if (input.KeyDown(InputKey.Tumble)) player.isTumbling = !player.isTumbling;
         if (!input.KeyDown(InputKey.Interact)) return;
         foreach (var machine in FindObjectsOfType<CosmeticShopMachine>())
-            if (Vector3.Distance(machine.transform.position, player.transform.position) <= interactRange) machine.Interact();
+            if (Vector3.Distance(machine.transform.position, player.transform.position) <= 2.5f) machine.Interact();
     }
 }
 
 public class PhysGrabber : MonoBehaviour {
     public static PhysGrabber instance;
     public PlayerAvatar playerAvatar;
-    public bool isLocal, grabbed, isRotating, climbing;
+    public bool isLocal, grabbed, climbing;
     public PhysGrabObject grabbedPhysGrabObject;
-    public StaticGrabObject grabbedStaticGrabObject;
     public Camera playerCamera;
     public int grabRevision;
-    public Vector3 climbPoint;
-    public int climbRevision;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public int ViewID { get { var view = GetComponent<PhotonView>(); return view ? view.ViewID : 0; } }
-    public static PhysGrabber FindByViewID(int viewID) {
-        foreach (var player in PlayerAvatar.all) if (player && player.physGrabber && player.physGrabber.ViewID == viewID) return player.physGrabber;
-        return null;
-    }
+    private int ViewID { get { var view = GetComponent<PhotonView>(); return view ? view.ViewID : 0; } }
+    public static PhysGrabber FindByViewID(int viewID) { return PlayerAvatar.all.Find(p => p && p.physGrabber && p.physGrabber.ViewID == viewID)?.physGrabber; }
     public void GrabRevisionNext() { grabRevision = grabRevision >= int.MaxValue - 1 ? 1 : grabRevision + 1; }
     private Vector3 HandPoint { get { return playerCamera ? playerCamera.transform.position + playerCamera.transform.forward : transform.position + Vector3.up; } }
     // Grabs a physics object; the object may refuse, so the result says whether the hand holds it.
@@ -177,37 +159,24 @@ public class PhysGrabber : MonoBehaviour {
         grabbedPhysGrabObject = grabbed ? target : null;
         return grabbed;
     }
-    public bool GrabStatic(StaticGrabObject target) {
-        Release();
-        if (!target) return false;
-        target.GrabLink(ViewID, HandPoint);
-        grabbed = target.playerGrabbing.Contains(this);
-        grabbedStaticGrabObject = grabbed ? target : null;
-        return grabbed;
-    }
     // A climbing grab holds on to a point of the level and tells every client where the hand is.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrabLinkClimb(Vector3 point) {
         Release();
         GrabRevisionNext(); grabbed = true;
         var view = GetComponent<PhotonView>();
-        if (SemiFunc.IsMultiplayer() && view) view.RPC("GrabLinkClimbRPC", RpcTarget.All, point, grabRevision);
-        else GrabLinkClimbRPC(point, grabRevision, default(PhotonMessageInfo));
+        if (SemiFunc.IsMultiplayer() && view) view.RPC("GrabLinkClimbRPC", RpcTarget.All, point, grabRevision); else GrabLinkClimbRPC(point, grabRevision, default);
     }
-    public void GrabLinkClimbRPC(Vector3 point, int revision, PhotonMessageInfo info) { climbing = true; climbPoint = point; climbRevision = revision; }
+    public void GrabLinkClimbRPC(Vector3 point, int revision, PhotonMessageInfo info) { climbing = true; }
     public void GrabClimbEndedRPC(PhotonMessageInfo info) { climbing = false; }
     public void Release() {
         if (grabbedPhysGrabObject) grabbedPhysGrabObject.GrabEnded(this);
-        if (grabbedStaticGrabObject) grabbedStaticGrabObject.playerGrabbing.Remove(this);
-        if (climbing) {
-            var view = GetComponent<PhotonView>();
-            if (SemiFunc.IsMultiplayer() && view) view.RPC("GrabClimbEndedRPC", RpcTarget.All); else GrabClimbEndedRPC(default(PhotonMessageInfo));
-        }
-        grabbed = isRotating = false; grabbedPhysGrabObject = null; grabbedStaticGrabObject = null;
+        var view = GetComponent<PhotonView>();
+        if (climbing) { if (SemiFunc.IsMultiplayer() && view) view.RPC("GrabClimbEndedRPC", RpcTarget.All); else GrabClimbEndedRPC(default); }
+        grabbed = false; grabbedPhysGrabObject = null;
     }
     private void Update() {
-        if (grabbed && !climbing && !grabbedPhysGrabObject && !grabbedStaticGrabObject) Release();
-        isRotating = isLocal && grabbed && InputManager.instance && InputManager.instance.KeyHold(InputKey.Rotate);
+        if (grabbed && !climbing && !grabbedPhysGrabObject) Release();
         // A held object follows the hand.
         if (isLocal && grabbedPhysGrabObject) grabbedPhysGrabObject.SetPositionLogic(HandPoint, grabbedPhysGrabObject.transform.rotation);
     }
@@ -218,7 +187,7 @@ public class PhysGrabObject : MonoBehaviour {
     public readonly List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
     public PlayerAvatar lastPlayerGrabbing;
     public Vector3 centerPoint;
-    public Rigidbody rb;
+    private Rigidbody rb;
     private void Awake() { rb = GetComponent<Rigidbody>(); centerPoint = transform.position; }
     // Network spawns may pass a scale as three floats of instantiation data.
     private void Start() {
@@ -230,13 +199,13 @@ public class PhysGrabObject : MonoBehaviour {
     public void GrabLink(int playerPhotonID, Vector3 point) {
         var view = GetComponent<PhotonView>();
         if (SemiFunc.IsMultiplayer() && view) view.RPC("GrabStartedRPC", RpcTarget.All, playerPhotonID);
-        else GrabStartedRPC(playerPhotonID, default(PhotonMessageInfo));
+        else GrabStartedRPC(playerPhotonID, default);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrabStartedRPC(int playerPhotonID, PhotonMessageInfo info) {
         var grabber = PhysGrabber.FindByViewID(playerPhotonID);
         if (!grabber) return;
-        AddGrabber(grabber);
+        GrabPlayerAddRPC(playerPhotonID, info);
         lastPlayerGrabbing = grabber.playerAvatar;
         if (grabber.isLocal) grabbedLocal = true;
     }
@@ -244,8 +213,11 @@ public class PhysGrabObject : MonoBehaviour {
         playerGrabbing.Remove(grabber); grabbed = playerGrabbing.Count > 0;
         if (grabber.isLocal) grabbedLocal = false;
     }
-    private void AddGrabber(PhysGrabber grabber) { if (!playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber); grabbed = true; }
-    public void GrabPlayerAddRPC(int photonViewID, PhotonMessageInfo info) { var grabber = PhysGrabber.FindByViewID(photonViewID); if (grabber) AddGrabber(grabber); }
+    public void GrabPlayerAddRPC(int photonViewID, PhotonMessageInfo info) {
+        var grabber = PhysGrabber.FindByViewID(photonViewID);
+        if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+        if (grabber) grabbed = true;
+    }
     public void GrabPlayerRemoveRPC(int photonViewID, PhotonMessageInfo info) { var grabber = PhysGrabber.FindByViewID(photonViewID); if (grabber) GrabEnded(grabber); }
     public void SetPositionLogic(Vector3 position, Quaternion rotation) {
         transform.position = position; transform.rotation = rotation; centerPoint = position;

@@ -14,7 +14,6 @@ namespace UnityEngine {
             get => this is Component c ? c.go?.objName : objName;
             set { if (this is Component c) c.go.objName = value; else objName = value; }
         }
-        public int GetInstanceID() => id;
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
         // A destroyed object compares equal to null, as in Unity.
@@ -24,8 +23,7 @@ namespace UnityEngine {
         public override int GetHashCode() => id;
         public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (obj) EngineLoop.pending.Add((obj, Time.time + t)); }
+        public static void Destroy(Object obj, float t = 0f) { if (obj) EngineLoop.pending.Add((obj, Time.time + t)); }
         public static void DestroyImmediate(Object obj) {
             if (!obj || obj.dying) return;
             if (obj is GameObject g) {
@@ -35,38 +33,23 @@ namespace UnityEngine {
                 foreach (var x in tree) foreach (var c in x.comps.ToArray()) if (c.awoken) c.Ending();
                 foreach (var x in tree) { foreach (var c in x.comps) c.destroyed = true; x.destroyed = true; EngineLoop.objects.Remove(x); }
                 g.tr.p?.children.Remove(g.tr); g.tr.p = null;
-            } else if (obj is Transform) {
-                Debug.LogError("Destroying the Transform component is not permitted. Destroy the GameObject instead.");
-            } else if (obj is Component c) {
+            } else if (obj is Transform) Debug.LogError("Destroying the Transform component is not permitted. Destroy the GameObject instead.");
+            else if (obj is Component c) {
                 c.dying = true;
                 if (c.awoken && c.On && c.go.activeInHierarchy) c.Toggle(false);
                 if (c.awoken) c.Ending();
                 c.destroyed = true; c.go.comps.Remove(c);
-            } else {
-                obj.dying = true;
-                if (obj is ScriptableObject) { EngineLoop.Send(obj, "OnDisable"); EngineLoop.Send(obj, "OnDestroy"); }
-                obj.destroyed = true;
-            }
+            } else obj.dying = obj.destroyed = true;
         }
-        public static void DontDestroyOnLoad(Object target) {}
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, true, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, false, default, default);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, true, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, true, true, position, rotation);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null, default);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, true, position, rotation);
 
-        // Deep copy of the hierarchy: every instance field is copied; references into the copied
-        // hierarchy are remapped, lists and arrays are new, [Serializable] plain objects are cloned.
-        static T Clone<T>(T original, Transform parent, bool stays, bool placed, Vector3 position, Quaternion rotation) where T : Object {
+        // Deep copy of the hierarchy of a GameObject or component: every instance field is copied; references
+        // into the copied hierarchy are remapped, lists and arrays are new, [Serializable] plain objects are cloned.
+        static T Clone<T>(T original, Transform parent, bool stays, Vector3? at, Quaternion rotation) where T : Object {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            if (!(original is GameObject) && !(original is Component)) {
-                var copy = (Object)((Object)original).MemberwiseClone();
-                copy.id = ++nextId; copy.dying = false; copy.objName = original.name + "(Clone)"; map[original] = copy;
-                CopyFields(original, copy, map);
-                return (T)copy;
-            }
             var src = original as GameObject ?? ((Component)(Object)original).go;
             var gos = src.Tree(true);
             foreach (var g in gos) {
@@ -83,23 +66,23 @@ namespace UnityEngine {
             }
             var root = (GameObject)map[src]; var rt = root.tr;
             root.objName += "(Clone)";
-            if (placed) { rt.position = position; rt.rotation = rotation; }
-            else if (parent is null || stays) { rt.position = src.tr.position; rt.rotation = src.tr.rotation; rt.localScale = src.tr.lossyScale; }
-            if (parent != null) rt.Link(parent, placed || stays);
+            if (at is Vector3 p) { rt.position = p; rt.rotation = rotation; }
+            else if (stays) { rt.position = src.tr.position; rt.rotation = src.tr.rotation; rt.localScale = src.tr.lossyScale; }
+            if (parent != null) rt.Link(parent, stays);
             if (root.activeInHierarchy) GameObject.Fire(gos.Select(g => ((GameObject)map[g], false)).ToList());
             return (T)map[original];
         }
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
         static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-        static FieldInfo[] Fields(Type type) {
-            if (fieldCache.TryGetValue(type, out var f)) return f;
-            var list = new List<FieldInfo>();
-            for (var t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
-                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
-            return fieldCache[type] = list.ToArray();
-        }
         static void CopyFields(object from, object to, Dictionary<object, object> map, int depth = 0) {
-            foreach (var f in Fields(from.GetType())) f.SetValue(to, Convert(f.GetValue(from), map, depth));
+            var type = from.GetType();
+            if (!fieldCache.TryGetValue(type, out var fields)) {
+                var list = new List<FieldInfo>();
+                for (var t = type; t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
+                    list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+                fieldCache[type] = fields = list.ToArray();
+            }
+            foreach (var f in fields) f.SetValue(to, Convert(f.GetValue(from), map, depth));
         }
         static object Convert(object v, Dictionary<object, object> map, int depth) {
             if (v is null || v is string || v is Delegate || v is Type) return v;
@@ -125,17 +108,9 @@ namespace UnityEngine {
             return v;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object {
-            var r = new List<T>();
-            foreach (var g in EngineLoop.objects.ToArray()) {
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                if (g is T t) r.Add(t);
-                foreach (var c in g.comps) if (c is T tc) r.Add(tc);
-            }
-            return r.ToArray();
-        }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        // Components (and GameObjects) on active objects.
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            EngineLoop.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.comps.OfType<T>().Prepend(g as T).Where(x => x is T)).ToArray();
     }
 
     public sealed class GameObject : Object {
@@ -143,19 +118,14 @@ namespace UnityEngine {
         internal Transform tr;
         internal bool active = true;
         public int layer;
-        public GameObject() : this("New Game Object") {}
         public GameObject(string name) {
             objName = name; tr = new Transform { go = this, awoken = true }; comps.Add(tr); EngineLoop.objects.Add(this);
         }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
         public Transform transform => tr;
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (tr.p is null || tr.p.go.activeInHierarchy);
-        public void SetActive(bool value) {
-            if (active == value) return;
-            var snap = Snap(); active = value; Fire(snap);
-        }
+        public void SetActive(bool value) { if (active == value) return; var snap = Snap(); active = value; Fire(snap); }
         internal List<GameObject> Tree(bool inactive) {
             var l = new List<GameObject>();
             if (inactive || activeInHierarchy) Collect(l, inactive);
@@ -180,9 +150,7 @@ namespace UnityEngine {
                 }
             }
         }
-        internal Component Raw(Type t) {
-            var c = (Component)Activator.CreateInstance(t, true); c.go = this; comps.Add(c); return c;
-        }
+        internal Component Raw(Type t) { var c = (Component)Activator.CreateInstance(t, true); c.go = this; comps.Add(c); return c; }
         internal void ReplaceTransform() {
             var o = tr; var n = new RectTransform { go = this, p = o.p, children = o.children, lr = o.lr, ls = o.ls, awoken = true };
             foreach (var c in n.children) c.p = n;
@@ -193,8 +161,7 @@ namespace UnityEngine {
         public Component AddComponent(Type componentType) {
             if (componentType == typeof(Transform)) return tr;
             if (componentType == typeof(RectTransform)) { if (!(tr is RectTransform)) ReplaceTransform(); return tr; }
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 }) if (t != null && GetComponent(t) == null) AddComponent(t);
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true)) if (GetComponent(r.type) == null) AddComponent(r.type);
             var c = Raw(componentType);
             if (activeInHierarchy) {
                 c.awoken = true; c.Awaken();
@@ -202,14 +169,12 @@ namespace UnityEngine {
             }
             return c;
         }
-        public T GetComponent<T>() { foreach (var c in comps) if (c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in comps) if (type.IsInstanceOfType(c)) return c; return null; }
+        public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.comps.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>(bool includeInactive = false) {
-            for (var x = tr; !(x is null); x = x.p)
-                if (includeInactive || x.go.activeInHierarchy) foreach (var c in x.go.comps) if (c is T t) return t;
+        public T GetComponentInParent<T>() {
+            for (var x = tr; !(x is null); x = x.p) if (x.go.activeInHierarchy) foreach (var c in x.go.comps) if (c is T t) return t;
             return default;
         }
         public static GameObject Find(string name) => EngineLoop.objects.FirstOrDefault(g => g.activeInHierarchy && g.objName == name);
@@ -221,11 +186,9 @@ namespace UnityEngine {
         public GameObject gameObject => go;
         public Transform transform => go.tr;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
         internal virtual bool On => true;
         internal virtual void Awaken() {}
         internal virtual void Toggle(bool on) {}
@@ -250,9 +213,8 @@ namespace UnityEngine {
     }
 
     public class ScriptableObject : Object {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) {
-            var o = (ScriptableObject)Activator.CreateInstance(type, true);
+        public static T CreateInstance<T>() where T : ScriptableObject {
+            var o = (T)Activator.CreateInstance(typeof(T), true);
             EngineLoop.Send(o, "Awake"); EngineLoop.Send(o, "OnEnable");
             return o;
         }
@@ -260,27 +222,21 @@ namespace UnityEngine {
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
+        internal readonly Type type;
+        public RequireComponent(Type requiredComponent) { type = requiredComponent; }
     }
 
     public static class Time {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
 
     // Seeded so that runs repeat; EngineLoop.Reset reseeds.
     public static class Random {
-        static System.Random rng = new System.Random(0);
-        public static void InitState(int seed) => rng = new System.Random(seed);
-        public static float value => (float)rng.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        internal static System.Random rng = new System.Random(0);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
     }
 
@@ -291,7 +247,6 @@ namespace UnityEngine {
 
     public static class Debug {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 
@@ -303,18 +258,16 @@ namespace UnityEngine {
         internal static void Send(object target, string message) {
             var type = target.GetType();
             if (!messages.TryGetValue((type, message), out var m)) {
-                for (var t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
+                for (var t = type; m == null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
                     m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 messages[(type, message)] = m;
             }
-            if (m == null) return;
-            try { m.Invoke(target, null); }
+            try { m?.Invoke(target, null); }
             catch (TargetInvocationException e) { Console.Error.WriteLine(e.InnerException ?? e); }
             catch (Exception e) { Console.Error.WriteLine(e); }
         }
         public static void Step(float deltaTime) {
-            Time.frameCount++; Time.unscaledDeltaTime = deltaTime; Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time += Time.deltaTime; Time.unscaledTime += deltaTime;
+            Time.frameCount++; Time.deltaTime = deltaTime * Time.timeScale; Time.time += Time.deltaTime; Time.unscaledTime += deltaTime;
             var all = objects.Where(g => g.activeInHierarchy).SelectMany(g => g.comps).ToList();
             foreach (var c in all) if (c is MonoBehaviour b && !b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             Phase(all, "Update");
@@ -322,25 +275,22 @@ namespace UnityEngine {
             Phase(all, "LateUpdate");
             GUI.Drawn.Clear();
             Phase(all, "OnGUI");
-            Flush();
+            for (int round = 0; round < 100; round++) {
+                var due = pending.Where(p => p.at <= Time.time).ToList();
+                if (due.Count == 0) break;
+                pending.RemoveAll(p => p.at <= Time.time);
+                foreach (var d in due) Object.DestroyImmediate(d.obj);
+            }
             Input.EndFrame();
         }
         static void Phase(List<Component> all, string message) {
             foreach (var c in all) if (c is MonoBehaviour b && b.started && b.isActiveAndEnabled) Send(b, message);
         }
-        static void Flush() {
-            for (int round = 0; round < 100; round++) {
-                var due = pending.Where(p => p.at <= Time.time).ToList();
-                if (due.Count == 0) return;
-                pending.RemoveAll(p => p.at <= Time.time);
-                foreach (var d in due) Object.DestroyImmediate(d.obj);
-            }
-        }
         public static void Reset() {
             foreach (var g in objects.Where(g => g.tr.p is null).ToList()) Object.DestroyImmediate(g);
             objects.Clear(); pending.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0; Time.frameCount = 0; Time.timeScale = 1;
-            Input.Reset(); Random.InitState(0); GUI.Drawn.Clear(); GUIUtility.keyboardControl = 0;
+            Time.time = Time.deltaTime = Time.unscaledTime = 0; Time.frameCount = 0; Time.timeScale = 1;
+            Input.Reset(); Random.rng = new System.Random(0); GUI.Drawn.Clear(); GUIUtility.keyboardControl = 0;
             Screen.width = 1920; Screen.height = 1080;
         }
     }

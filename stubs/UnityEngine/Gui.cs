@@ -5,11 +5,8 @@ namespace UnityEngine {
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextClipping { Overflow, Clip }
-
-    public class GUIStyleState {
-        public Color textColor = Color.black;
-        public Texture2D background;
-    }
+    public class GUIStyleState { public Color textColor = Color.black; }
+    public class RectOffset { public int left, right, top, bottom; }
 
     public class GUIStyle {
         public int fontSize;
@@ -20,16 +17,15 @@ namespace UnityEngine {
         public RectOffset padding = new RectOffset();
         public GUIStyleState normal = new GUIStyleState();
         public GUIStyle() {}
-        public GUIStyle(GUIStyle other) {
-            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; clipping = other.clipping;
-            wordWrap = other.wordWrap; richText = other.richText;
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+        public GUIStyle(GUIStyle o) {
+            fontSize = o.fontSize; fontStyle = o.fontStyle; alignment = o.alignment; clipping = o.clipping; wordWrap = o.wordWrap; richText = o.richText;
+            padding = new RectOffset { left = o.padding.left, right = o.padding.right, top = o.padding.top, bottom = o.padding.bottom };
+            normal.textColor = o.normal.textColor;
         }
     }
 
     public class GUISkin : ScriptableObject {
-        public GUIStyle label = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } }, box = new GUIStyle(), button = new GUIStyle();
+        public GUIStyle label = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1) } };
     }
 
     public static class GUI {
@@ -38,11 +34,9 @@ namespace UnityEngine {
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static void Label(Rect position, string text) => Drawn.Add(text);
         public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
     }
 
