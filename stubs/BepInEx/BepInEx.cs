@@ -51,17 +51,12 @@ namespace BepInEx.Logging {
 
 namespace BepInEx.Configuration {
     public sealed class ConfigEntry<T> {
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
         public T Value { get; set; }
-        internal ConfigEntry(string section, string key, T value, string description) { Section = section; Key = key; Value = value; Description = description; }
+        internal ConfigEntry(T value) { Value = value; }
     }
     public sealed class ConfigFile {
         private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public string ConfigFilePath { get; }
         public ConfigFile(string configPath, bool saveOnInit) {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath)) {
@@ -75,7 +70,7 @@ namespace BepInEx.Configuration {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
             T value = defaultValue;
             if (values.TryGetValue(section + "\n" + key, out string text)) value = (T)Convert(text, typeof(T));
-            return new ConfigEntry<T>(section, key, value, description);
+            return new ConfigEntry<T>(value);
         }
         private static object Convert(string text, Type type) {
             if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);

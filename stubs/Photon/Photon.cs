@@ -26,7 +26,6 @@ namespace Photon.Pun {
     public struct PhotonMessageInfo { public Player Sender; }
     public sealed class SentRpc {
         public int ViewID; public string Method; public RpcTarget Target; public object[] Parameters;
-        public override string ToString() { return Method + "(" + string.Join(", ", Parameters) + ") -> view " + ViewID + " " + Target; }
     }
     public class PhotonView : MonoBehaviour {
         public int ViewID { get; set; }
