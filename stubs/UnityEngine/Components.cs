@@ -153,6 +153,7 @@ namespace UnityEngine {
         bool playing, emitting, playOnAwake = true;
         float since, rate = 10;
         ParticleSystemStopAction stopAction;
+        ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
         public bool isPlaying => playing;
         public MainModule main => new MainModule { s = this };
         public EmissionModule emission => new EmissionModule { s = this };
@@ -177,7 +178,7 @@ namespace UnityEngine {
             internal ParticleSystem s;
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public ParticleSystemStopAction stopAction { get => s.stopAction; set => s.stopAction = value; }
-            public ParticleSystemScalingMode scalingMode => ParticleSystemScalingMode.Local;
+            public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
         }
         public struct EmissionModule {
             internal ParticleSystem s;
