@@ -6,52 +6,52 @@ using UnityEngine.Audio;
 
 namespace UnityEngine {
     public class Transform : Component {
-        internal Transform p;
+        internal Transform parentTransform;
         internal List<Transform> children = new List<Transform>();
-        internal Vector3 lp;
-        internal Quaternion lr = Quaternion.identity;
-        internal Vector3 ls = Vector3.one;
-        internal virtual Vector3 LP { get => lp; set => lp = value; }
-        internal virtual Quaternion LR => lr;
-        internal virtual Vector3 LS => ls;
+        internal Vector3 storedLocalPosition;
+        internal Quaternion storedLocalRotation = Quaternion.identity;
+        internal Vector3 storedLocalScale = Vector3.one;
+        internal virtual Vector3 EffectiveLocalPosition { get => storedLocalPosition; set => storedLocalPosition = value; }
+        internal virtual Quaternion EffectiveLocalRotation => storedLocalRotation;
+        internal virtual Vector3 EffectiveLocalScale => storedLocalScale;
         // The transform that world math goes through (none for a screen-space canvas root).
-        internal virtual Transform Up => p;
-        public Transform parent => p;
-        public Transform Find(string n) {
-            Transform t = this;
-            foreach (var part in n.Split('/')) { t = t.children.FirstOrDefault(c => c.go.objName == part); if (t is null) return null; }
-            return t;
+        internal virtual Transform MathParent => parentTransform;
+        public Transform parent => parentTransform;
+        public Transform Find(string path) {
+            Transform current = this;
+            foreach (var part in path.Split('/')) { current = current.children.FirstOrDefault(c => c.owner.objectName == part); if (current is null) return null; }
+            return current;
         }
         public bool IsChildOf(Transform parent) {
-            for (var x = this; !(x is null); x = x.p) if (ReferenceEquals(x, parent)) return true;
+            for (var current = this; !(current is null); current = current.parentTransform) if (ReferenceEquals(current, parent)) return true;
             return false;
         }
-        public void SetAsLastSibling() { if (p is null) return; p.children.Remove(this); p.children.Add(this); }
+        public void SetAsLastSibling() { if (parentTransform is null) return; parentTransform.children.Remove(this); parentTransform.children.Add(this); }
         public void SetParent(Transform parent, bool worldPositionStays) {
-            if (ReferenceEquals(parent, p) || !(parent is null) && parent.IsChildOf(this)) return;
-            var snap = go.Snap(); Link(parent, worldPositionStays); GameObject.Fire(snap);
+            if (ReferenceEquals(parent, parentTransform) || !(parent is null) && parent.IsChildOf(this)) return;
+            var snap = owner.Snap(); Link(parent, worldPositionStays); GameObject.Fire(snap);
         }
         internal void Link(Transform parent, bool worldPositionStays) {
-            Vector3 wp = position, ws = lossyScale, l = localPosition; Quaternion wr = rotation;
-            p?.children.Remove(this); p = parent; parent?.children.Add(this);
-            if (!worldPositionStays) { localPosition = l; return; }
-            position = wp; rotation = wr; localScale = Div(ws, Up is null ? Vector3.one : Up.lossyScale);
+            Vector3 worldPosition = position, worldScale = lossyScale, localBefore = localPosition; Quaternion worldRotation = rotation;
+            parentTransform?.children.Remove(this); parentTransform = parent; parent?.children.Add(this);
+            if (!worldPositionStays) { localPosition = localBefore; return; }
+            position = worldPosition; rotation = worldRotation; localScale = Div(worldScale, MathParent is null ? Vector3.one : MathParent.lossyScale);
         }
-        static float Div(float a, float b) => b == 0 ? 0 : a / b;
-        static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
-        public Vector3 localPosition { get => LP; set => LP = value; }
-        public Quaternion localRotation { get => LR; set => lr = value; }
-        public Vector3 localScale { get => LS; set => ls = value; }
-        public Vector3 position { get => Up is null ? LP : Up.TransformPoint(LP); set => LP = Up is null ? value : Up.InverseTransformPoint(value); }
-        public Quaternion rotation { get => Up is null ? LR : Up.rotation * LR; set => lr = Up is null ? value : Quaternion.Inverse(Up.rotation) * value; }
+        static float Div(float dividend, float divisor) => divisor == 0 ? 0 : dividend / divisor;
+        static Vector3 Div(Vector3 dividend, Vector3 divisor) => new Vector3(Div(dividend.x, divisor.x), Div(dividend.y, divisor.y), Div(dividend.z, divisor.z));
+        public Vector3 localPosition { get => EffectiveLocalPosition; set => EffectiveLocalPosition = value; }
+        public Quaternion localRotation { get => EffectiveLocalRotation; set => storedLocalRotation = value; }
+        public Vector3 localScale { get => EffectiveLocalScale; set => storedLocalScale = value; }
+        public Vector3 position { get => MathParent is null ? EffectiveLocalPosition : MathParent.TransformPoint(EffectiveLocalPosition); set => EffectiveLocalPosition = MathParent is null ? value : MathParent.InverseTransformPoint(value); }
+        public Quaternion rotation { get => MathParent is null ? EffectiveLocalRotation : MathParent.rotation * EffectiveLocalRotation; set => storedLocalRotation = MathParent is null ? value : Quaternion.Inverse(MathParent.rotation) * value; }
         public Vector3 eulerAngles => rotation.eulerAngles;
-        public Vector3 lossyScale => Up is null ? LS : Vector3.Scale(Up.lossyScale, LS);
+        public Vector3 lossyScale => MathParent is null ? EffectiveLocalScale : Vector3.Scale(MathParent.lossyScale, EffectiveLocalScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        internal Vector3 TransformPoint(Vector3 point) { point = LP + LR * Vector3.Scale(LS, point); return Up is null ? point : Up.TransformPoint(point); }
+        internal Vector3 TransformPoint(Vector3 point) { point = EffectiveLocalPosition + EffectiveLocalRotation * Vector3.Scale(EffectiveLocalScale, point); return MathParent is null ? point : MathParent.TransformPoint(point); }
         internal Vector3 InverseTransformPoint(Vector3 point) {
-            if (!(Up is null)) point = Up.InverseTransformPoint(point);
-            return Div(Quaternion.Inverse(LR) * (point - LP), LS);
+            if (!(MathParent is null)) point = MathParent.InverseTransformPoint(point);
+            return Div(Quaternion.Inverse(EffectiveLocalRotation) * (point - EffectiveLocalPosition), EffectiveLocalScale);
         }
     }
 
@@ -61,33 +61,33 @@ namespace UnityEngine {
         public Vector3 anchoredPosition3D;
         public Vector2 anchoredPosition { get => anchoredPosition3D; set => anchoredPosition3D = new Vector3(value.x, value.y, anchoredPosition3D.z); }
         // A screen-space overlay canvas is the screen: Screen.width x Screen.height, corners at pixels.
-        bool ScreenRoot => !(p is RectTransform) && go.GetComponent<Canvas>() is Canvas c && c.renderMode == RenderMode.ScreenSpaceOverlay;
-        internal override Transform Up => ScreenRoot ? null : p;
-        internal override Vector3 LP {
+        bool ScreenRoot => !(parentTransform is RectTransform) && owner.GetComponent<Canvas>() is Canvas canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay;
+        internal override Transform MathParent => ScreenRoot ? null : parentTransform;
+        internal override Vector3 EffectiveLocalPosition {
             get => ScreenRoot ? new Vector3(Screen.width * pivot.x, Screen.height * pivot.y, 0) : Anchor() + anchoredPosition3D;
             set => anchoredPosition3D = value - Anchor();
         }
-        internal override Quaternion LR => ScreenRoot ? Quaternion.identity : lr;
-        internal override Vector3 LS => ScreenRoot ? Vector3.one : ls;
+        internal override Quaternion EffectiveLocalRotation => ScreenRoot ? Quaternion.identity : storedLocalRotation;
+        internal override Vector3 EffectiveLocalScale => ScreenRoot ? Vector3.one : storedLocalScale;
         Vector3 Anchor() {
-            if (!(p is RectTransform parent)) return Vector3.zero;
-            var r = parent.rect;
-            return new Vector3(r.x + r.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x), r.y + r.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y), 0);
+            if (!(parentTransform is RectTransform parent)) return Vector3.zero;
+            var parentRect = parent.rect;
+            return new Vector3(parentRect.x + parentRect.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x), parentRect.y + parentRect.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y), 0);
         }
         public Rect rect {
             get {
-                Vector2 s = ScreenRoot ? new Vector2(Screen.width, Screen.height)
-                    : p is RectTransform parent ? sizeDelta + Vector2.Scale(parent.rect.size, anchorMax - anchorMin) : sizeDelta;
-                return new Rect(-pivot.x * s.x, -pivot.y * s.y, s.x, s.y);
+                Vector2 size = ScreenRoot ? new Vector2(Screen.width, Screen.height)
+                    : parentTransform is RectTransform parent ? sizeDelta + Vector2.Scale(parent.rect.size, anchorMax - anchorMin) : sizeDelta;
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
         // Bottom-left, top-left, top-right, bottom-right in world space.
         public void GetWorldCorners(Vector3[] fourCornersArray) {
-            var r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.x, r.y, 0));
-            fourCornersArray[1] = TransformPoint(new Vector3(r.x, r.yMax, 0));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0));
-            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.y, 0));
+            var bounds = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(bounds.x, bounds.y, 0));
+            fourCornersArray[1] = TransformPoint(new Vector3(bounds.x, bounds.yMax, 0));
+            fourCornersArray[2] = TransformPoint(new Vector3(bounds.xMax, bounds.yMax, 0));
+            fourCornersArray[3] = TransformPoint(new Vector3(bounds.xMax, bounds.y, 0));
         }
     }
 
@@ -114,21 +114,21 @@ namespace UnityEngine {
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) {
-            var d = direction.normalized; var hits = new List<RaycastHit>();
-            if (d == Vector3.zero) return hits.ToArray();
-            foreach (var g in EngineLoop.objects) {
-                if (!g.activeInHierarchy || (layerMask & (1 << g.layer)) == 0) continue;
-                foreach (var c in g.comps) {
-                    if (!(c is SphereCollider s) || !s.enabled) continue;
-                    var scale = s.transform.lossyScale; var center = s.transform.position;
-                    float r = s.radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
-                    var oc = origin - center; float b = Vector3.Dot(oc, d), k = oc.sqrMagnitude - r * r, disc = b * b - k;
+            var unit = direction.normalized; var hits = new List<RaycastHit>();
+            if (unit == Vector3.zero) return hits.ToArray();
+            foreach (var candidate in EngineLoop.objects) {
+                if (!candidate.activeInHierarchy || (layerMask & (1 << candidate.layer)) == 0) continue;
+                foreach (var component in candidate.componentList) {
+                    if (!(component is SphereCollider sphere) || !sphere.enabled) continue;
+                    var scale = sphere.transform.lossyScale; var center = sphere.transform.position;
+                    float radius = sphere.radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
+                    var offset = origin - center; float along = Vector3.Dot(offset, unit), excess = offset.sqrMagnitude - radius * radius, discriminant = along * along - excess;
                     // A ray that starts inside a collider does not hit it.
-                    if (k <= 0 || disc < 0) continue;
-                    float t = -b - Mathf.Sqrt(disc);
-                    if (t < 0 || t > maxDistance) continue;
-                    var point = origin + d * t;
-                    hits.Add(new RaycastHit { point = point, normal = (point - center).normalized, distance = t, collider = s });
+                    if (excess <= 0 || discriminant < 0) continue;
+                    float distance = -along - Mathf.Sqrt(discriminant);
+                    if (distance < 0 || distance > maxDistance) continue;
+                    var point = origin + unit * distance;
+                    hits.Add(new RaycastHit { point = point, normal = (point - center).normalized, distance = distance, collider = sphere });
                 }
             }
             return hits.OrderBy(h => h.distance).ToArray();
@@ -138,9 +138,9 @@ namespace UnityEngine {
     public class Camera : Behaviour {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
         // From the camera position through the viewport point ((0.5, 0.5) = straight ahead); 60 degrees field of view.
-        public Ray ViewportPointToRay(Vector3 pos) {
-            float h = (float)Math.Tan(30 * Mathf.Deg2Rad), aspect = (float)Screen.width / Screen.height;
-            return new Ray(transform.position, transform.rotation * new Vector3((pos.x * 2 - 1) * h * aspect, (pos.y * 2 - 1) * h, 1));
+        public Ray ViewportPointToRay(Vector3 point) {
+            float halfHeight = (float)Math.Tan(30 * Mathf.Deg2Rad), aspect = (float)Screen.width / Screen.height;
+            return new Ray(transform.position, transform.rotation * new Vector3((point.x * 2 - 1) * halfHeight * aspect, (point.y * 2 - 1) * halfHeight, 1));
         }
     }
 
@@ -155,34 +155,34 @@ namespace UnityEngine {
         ParticleSystemStopAction stopAction;
         ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
         public bool isPlaying => playing;
-        public MainModule main => new MainModule { s = this };
-        public EmissionModule emission => new EmissionModule { s = this };
+        public MainModule main => new MainModule { system = this };
+        public EmissionModule emission => new EmissionModule { system = this };
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren) {
-            foreach (var s in Systems(withChildren)) if (!s.emitting) { s.playing = s.emitting = true; s.since = Time.time; }
+            foreach (var system in Systems(withChildren)) if (!system.emitting) { system.playing = system.emitting = true; system.since = Time.time; }
         }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) {
-            foreach (var s in Systems(withChildren)) {
-                if (s.emitting) { s.emitting = false; s.since = Time.time; }
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear && s.playing) s.Finish();
+            foreach (var system in Systems(withChildren)) {
+                if (system.emitting) { system.emitting = false; system.since = Time.time; }
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear && system.playing) system.Finish();
             }
         }
         void Finish() {
             playing = emitting = false;
-            if (stopAction == ParticleSystemStopAction.Disable) go.SetActive(false);
-            else if (stopAction == ParticleSystemStopAction.Destroy) Destroy(go);
+            if (stopAction == ParticleSystemStopAction.Disable) owner.SetActive(false);
+            else if (stopAction == ParticleSystemStopAction.Destroy) Destroy(owner);
         }
         internal override void Toggle(bool on) { if (on && playOnAwake) Play(false); }
         internal override void Tick() { if (playing && !emitting && Time.time - since >= 5) Finish(); }
         public struct MainModule {
-            internal ParticleSystem s;
-            public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public ParticleSystemStopAction stopAction { get => s.stopAction; set => s.stopAction = value; }
-            public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
+            internal ParticleSystem system;
+            public bool playOnAwake { get => system.playOnAwake; set => system.playOnAwake = value; }
+            public ParticleSystemStopAction stopAction { get => system.stopAction; set => system.stopAction = value; }
+            public ParticleSystemScalingMode scalingMode { get => system.scalingMode; set => system.scalingMode = value; }
         }
         public struct EmissionModule {
-            internal ParticleSystem s;
-            public float rateOverTime { get => s.rate; set => s.rate = value; }
+            internal ParticleSystem system;
+            public float rateOverTime { get => system.rate; set => system.rate = value; }
         }
     }
 
