@@ -8,4 +8,8 @@ var session = new Session(new World(config), Console.Out);
 Console.WriteLine("HostGreatWizard start: config " + Path.Combine(config, HostGreatWizard.Plugin.Id + ".cfg") + "; type help for the commands.");
 Console.WriteLine(session.State());
 string line;
-while ((line = Console.ReadLine()) != null && session.Run(line)) { }
+while ((line = Console.ReadLine()) != null) {
+    // A command whose name or number fits nothing in the world is reported, and the session goes on.
+    try { if (!session.Run(line)) break; }
+    catch (Exception error) when (error is InvalidOperationException || error is ArgumentException || error is FormatException) { Console.WriteLine("cannot run " + line.Trim() + ": " + error.Message); }
+}

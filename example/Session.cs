@@ -87,7 +87,7 @@ namespace HostGreatWizard.Example {
             if (hud && hud.activeInHierarchy) {
                 var bars = hud.GetComponentsInChildren<RawImage>().Where(image => image.name.StartsWith("Mana ") && char.IsDigit(image.name[5])).ToList();
                 var fill = GameObject.Find("HostGreatWizard Mana").transform.Find("Holly Flush fill") as RectTransform;
-                parts.Add("HUD: spell=" + string.Join("/", GUI.Drawn) + " mana=" + bars.Count + "/10 colour=" + Palette(bars.Select(bar => bar.color).FirstOrDefault())
+                parts.Add("HUD: spell=" + string.Join("/", GUI.Drawn) + " mana=" + bars.Count + "/10 colour=" + Palette(hud.transform.Find("Mana top border").GetComponent<RawImage>().color)
                     + " gauge=" + (fill ? (fill.sizeDelta.x / 91f * 100f).ToString("0", CultureInfo.InvariantCulture) + "%" : "?"));
             } else parts.Add("HUD: hidden");
             var effects = GameObject.Find("HostGreatWizard Body Charge Effects");
@@ -110,7 +110,7 @@ namespace HostGreatWizard.Example {
             return names.Where(pair => Mathf.Abs(pair.Value.r - color.r) + Mathf.Abs(pair.Value.g - color.g) + Mathf.Abs(pair.Value.b - color.b) < 0.02f).Select(pair => pair.Key).FirstOrDefault() ?? color.ToString();
         }
         private static string PadControl(string name) { return name.ToUpperInvariant() == "L1" ? "leftShoulder" : name.ToUpperInvariant() == "R1" ? "rightShoulder" : name; }
-        private static float Number(string[] words, int index) { return words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : 0f; }
+        private static float Number(string[] words, int index) { return words.Length > index ? float.Parse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture) : 0f; }
         private PlayerAvatar Player(string name) { return PlayerAvatar.all.First(p => string.Equals(p.playerName, name, StringComparison.OrdinalIgnoreCase)); }
         private GameObject Beside(string name, Type type) {
             var thing = new GameObject(name, type); thing.transform.position = World.Host.transform.position + Vector3.right; return thing;

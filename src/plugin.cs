@@ -208,7 +208,7 @@ namespace HostGreatWizard {
                 if (!WorldReady() || !RoleEnabled || SemiFunc.IsMultiplayer() && !network.InRoom) { DestroyGuestChargeCarrier(); return; }
                 if (!guestChargeCarrier && Time.unscaledTime >= guestChargeRetryAt) {
                     // The retry time is set before searching, so a missing prefab or failed spawn
-                    // waits 10 seconds.
+                    // waits 10 seconds; a successful spawn clears it.
                     guestChargeRetryAt = Time.unscaledTime + 10f; PrefabRef prefab = null;
                     foreach (var item in REPOLib.Modules.Items.AllItems) {
                         if (!item || item.prefab == null || !item.prefab.IsValid() || (item.prefab.PrefabName ?? "").IndexOf("drone", StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -230,7 +230,7 @@ namespace HostGreatWizard {
                     var map = guestChargeCarrier.GetComponent<MapCustom>();
                     if (map) { map.autoAdd = false; map.enabled = false; }
                     // Particle RPCs wait 0.75 seconds after spawn.
-                    guestChargeReadyAt = Time.unscaledTime + 0.75f; guestChargeParkAt = 0f;
+                    guestChargeReadyAt = Time.unscaledTime + 0.75f; guestChargeParkAt = 0f; guestChargeRetryAt = 0f;
                     Logger.LogInfo("[WizardGuestCharge] Native carrier: " + prefab.ResourcePath);
                 }
                 int players; string roster = SemiFunc.IsMultiplayer() ? network.Roster(out players) : "solo";

@@ -17,9 +17,9 @@ public class Rpcs : MonoBehaviour { public int got; void Ping(int value, PhotonM
 
 public class Jobs {
     const string Role = "role Great Wizard", Tap = ";key down;key up", Charge = ";look 60;key down;wait 0.4;key up;look 0", Hidden = "HUD: hidden | enemies";
-    internal static Session Play(string commands, bool on = true, bool native = true, bool suppress = true, TextWriter log = null) {
+    internal static Session Play(string commands, bool on = true, bool native = true, bool suppress = true, TextWriter log = null, string button = "L1") {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, Plugin.Id + ".cfg"), $"[General]\nEnabled = {on}\n[Effects]\nUseNativeStaffCharge = {native}\n[Controls]\nGamepadSpellButton = L1\nSuppressConflictingGamepadActions = {suppress}");
+        File.WriteAllText(Path.Combine(folder, Plugin.Id + ".cfg"), $"[General]\nEnabled = {on}\n[Effects]\nUseNativeStaffCharge = {native}\n[Controls]\nGamepadSpellButton = {button}\nSuppressConflictingGamepadActions = {suppress}");
         var session = new Session(new World(folder), log ?? TextWriter.Null); Run(session, commands); return session;
     }
     static void Run(Session session, string commands) { foreach (var command in commands.Split(';')) session.Run(command); }
@@ -28,8 +28,9 @@ public class Jobs {
     void StateShows(string text) => Assert.Contains(text, session.State());
     static int Sent(string method, bool others = true) => PhotonNetwork.Sent.Count(r => r.Method == method && r.Target == (others ? RpcTarget.Others : RpcTarget.All));
     static SlowProjectile[] Shots => UnityEngine.Object.FindObjectsOfType<SlowProjectile>().Where(p => !p.exploded).ToArray();
-    [Fact] public void Load() {
-        var log = new StringWriter(); var old = Console.Out; Console.SetOut(log); try { Play(""); } finally { Console.SetOut(old); }
+    [Theory, InlineData("L1"), InlineData("LB")]
+    public void Load(string button) {
+        var log = new StringWriter(); var old = Console.Out; Console.SetOut(log); try { Play("", button: button); } finally { Console.SetOut(old); }
         Assert.Contains("0.7.18 loaded", log.ToString());
         Assert.Contains(RoleMenu.Roles, r => r.Id == Plugin.Id && r.Name == "Great Wizard"); Assert.True(Harmony.HasAnyPatches(Plugin.Id));
     }
@@ -51,7 +52,7 @@ public class Jobs {
         session = Play(Role + Charge + ";hold;interact"); Assert.Empty(Shots); StateShows("mana=10/10 colour=charged");
         Enter("drop;interact"); var shot = Shots.Single(); Assert.Same(Host, shot.playerCausingHurt); Assert.True(shot.direction.z > .99f); Assert.InRange(shot.transform.position.y, 1f, 1.4f);
         for (int round = 0; round < 9; round++) Enter(Charge + ";interact");
-        Enter("wait 3.1" + Charge + ";interact"); Assert.Empty(Shots); StateShows("mana=0/10");
+        Enter("wait 3.1" + Charge + ";interact"); Assert.Empty(Shots); StateShows("mana=0/10 colour=normal");
     }
     [Fact] public void VoidSparesCaster() {
         session = Play(Role + ";multiplayer" + Tap + Tap + Charge + ";interact;wait 1.2");
@@ -82,7 +83,7 @@ public class Jobs {
     }
     [Theory, InlineData(false), InlineData(true)]
     public void GuestEffects(bool native) {
-        var log = new StringWriter(); session = Play("multiplayer;" + Role + Charge + ";wait 1.2", true, native, true, log);
+        var log = new StringWriter(); session = Play(Role + ";multiplayer" + Charge + ";wait 1.2", true, native, true, log);
         Assert.Equal(native, Sent("GrabLinkClimbRPC") > 0); Assert.Equal(!native, Sent("TeleportEffectRPC") > 0);
         if (!native) return; Enter("guestgrab"); Host.physGrabber.Grab(session.World.Crate); Assert.Contains("refused", log.ToString()); Assert.Equal(1, Sent("GrabClimbEndedRPC"));
     }
@@ -99,6 +100,12 @@ public class Jobs {
     [Theory, InlineData("prompt on"), InlineData("machine")]
     public void InteractGate(string thing) {
         session = Play(Role + Charge + ";" + thing + ";interact"); Assert.Empty(Shots); StateShows("mana=10/10 colour=charged");
+    }
+    [Fact] public void StartGoesOnAfterBadCommand() {
+        var output = new StringWriter(); var (oldInput, oldOutput) = (Console.In, Console.Out);
+        Console.SetIn(new StringReader("hurt Guest 20\nwait 1,5\nquit\n")); Console.SetOut(output);
+        try { typeof(Session).Assembly.EntryPoint.Invoke(null, new object[] { Array.Empty<string>() }); } finally { Console.SetIn(oldInput); Console.SetOut(oldOutput); }
+        Assert.Contains("cannot run hurt Guest 20: ", output.ToString()); Assert.Contains("cannot run wait 1,5: ", output.ToString());
     }
     [Theory, InlineData("", "newrun", "spell=Roll mana=10/10 colour=normal gauge=0% |"), InlineData("", "menu", Hidden), InlineData(";multiplayer", "losehost", Hidden)]
     public void Reset(string room, string command, string expect) {

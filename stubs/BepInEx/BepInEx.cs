@@ -69,7 +69,9 @@ namespace BepInEx.Configuration {
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
             T value = defaultValue;
-            if (values.TryGetValue(section + "\n" + key, out string text)) value = (T)Convert(text, typeof(T));
+            // A value that does not parse is reported and ignored, and the default stays, as BepInEx does.
+            if (values.TryGetValue(section + "\n" + key, out string text)) try { value = (T)Convert(text, typeof(T)); }
+                catch (Exception error) when (error is ArgumentException || error is FormatException) { new ManualLogSource("BepInEx").LogWarning("Config value of " + section + "." + key + " could not be parsed and is ignored: " + error.Message); }
             return new ConfigEntry<T>(value);
         }
         private static object Convert(string text, Type type) {
