@@ -35,9 +35,9 @@ internal static class HolyRules {
     internal const float FlashInterval = .15f;
     internal const int FlashesPerPulse = 12;
     /// <summary>
-    /// 100 is Radius squared (10 x 10). NaN and negative values count as outside.
+    /// NaN and negative values count as outside.
     /// </summary>
-    internal static bool Within(double squaredDistance) { return !double.IsNaN(squaredDistance) && squaredDistance >= 0d && squaredDistance <= 100d; }
+    internal static bool Within(double squaredDistance) { return !double.IsNaN(squaredDistance) && squaredDistance >= 0d && squaredDistance <= Radius * Radius; }
 }
 
 /// <summary>

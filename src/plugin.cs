@@ -356,13 +356,13 @@ namespace HostGreatWizard {
         private readonly HashSet<EnemyHealth> holyAffectedEnemies = new HashSet<EnemyHealth>();
         private void BeginHolyEffects(Vector3 center) {
             // Holy flashes run for 3 seconds, one burst every 0.15 seconds.
-            holyEffectCenter = center; holyEffectPhase = 0; holyEffectNext = Time.time; holyEffectUntil = Time.time + 3f;
+            holyEffectCenter = center; holyEffectPhase = 0; holyEffectNext = Time.time; holyEffectUntil = Time.time + HolyRules.Duration;
         }
         private void UpdateHolyEffects() {
             if (holyEffectPhase < 0) return;
             if (Time.time >= holyEffectUntil || !WorldReady() || !RoleEnabled || !holyFieldCaster) { holyEffectPhase = -1; return; }
             if (Time.time < holyEffectNext) return;
-            holyEffectNext = Time.time + 0.15f;
+            holyEffectNext = Time.time + HolyRules.FlashInterval;
             // The phase advances even while the carrier is not ready, so the flash pattern keeps
             // rotating on schedule.
             int phase = holyEffectPhase++;
@@ -371,7 +371,7 @@ namespace HostGreatWizard {
             holyEffectCenter = holyFieldCaster.transform.position;
             if (!Finite(holyEffectCenter)) return;
             // Twelve points make six flashes; each RPC draws from point index to point index + 1.
-            for (int index = 0; index < 12; index += 2) {
+            for (int index = 0; index < HolyRules.FlashesPerPulse; index += 2) {
                 try { network.Rpc(guestChargeCarrier, "TeleportEffectRPC", false, HolyFlashPoint(phase, index), HolyFlashPoint(phase, index + 1)); }
                 catch (Exception error) { GuestChargeWarning("Holy light effect failed: " + error.Message); }
             }
@@ -379,7 +379,7 @@ namespace HostGreatWizard {
         private Vector3 HolyFlashPoint(int phase, int index) {
             // Phase 0, index 0 gives angle 0, radius 2, height 0.4. Phase 1, index 2 gives angle
             // π/3 + 0.73 ≈ 1.78 rad, radius 2 + 3·2 = 8, height 0.4 + 4·0.45 = 2.2.
-            float angle = 2f * Mathf.PI * index / 12f + phase * 0.73f;
+            float angle = 2f * Mathf.PI * index / HolyRules.FlashesPerPulse + phase * 0.73f;
             // Radius cycles through 2, 4, 6 and 8. Height cycles through 0.4 to 2.2 in steps of
             // 0.45.
             float radius = 2f + (phase + index) % 4 * 2f;
@@ -399,7 +399,7 @@ namespace HostGreatWizard {
                 var healed = all.Where(p => !(bool)dead.GetValue(p) && !(bool)disabled.GetValue(p) && HolyWithin(center, p.transform.position)).ToArray();
                 // ResetHolyField empties the affected-enemy set, so a new cast can hit enemies an
                 // earlier field already touched. The field lasts 3 seconds.
-                CommitCast(); ResetHolyField(); holyFieldCaster = player; holyFieldUntil = Time.time + 3f; int hits = ApplyHolyEnemies(center); int revives = 0, heals = 0;
+                CommitCast(); ResetHolyField(); holyFieldCaster = player; holyFieldUntil = Time.time + HolyRules.Duration; int hits = ApplyHolyEnemies(center); int revives = 0, heals = 0;
                 // Dead state is checked again after Revive; a player who is still dead is not
                 // healed or counted.
                 foreach (var target in revived) { try { if (!target || !(bool)dead.GetValue(target)) continue; target.Revive(false); if ((bool)dead.GetValue(target)) continue; target.playerHealth.HealOther(24, false); revives++; } catch (Exception error) { Logger.LogWarning("[Holy] Revival failed; no retry: " + error); } }
@@ -488,7 +488,7 @@ namespace HostGreatWizard {
         private bool HudIsValid() {
             // Expected counts: 10 bars; 14 mana-coloured graphics, which are the 4 borders plus 10
             // bars; and 4 holy borders.
-            if (!hud || !hudCanvas || !holyFill || !holyGraphic || manaBars.Count != 10 || manaColorGraphics.Count != 14 || holyBorder.Count != 4) return false;
+            if (!hud || !hudCanvas || !holyFill || !holyGraphic || manaBars.Count != WizardRules.MaxMana || manaColorGraphics.Count != 14 || holyBorder.Count != 4) return false;
             foreach (var bar in manaBars) if (!bar) return false;
             foreach (var graphic in manaColorGraphics) if (!graphic) return false;
             foreach (var border in holyBorder) if (!border) return false;
@@ -556,7 +556,7 @@ namespace HostGreatWizard {
             CreateManaGraphic(rawType, "Mana right border", new Vector2(206, 4), new Vector2(4, 54));
             // Bar i starts at 14 + 18.3·i. Bar 9 spans 178.7 to 194.7, inside the right border at
             // 206.
-            for (int i = 0; i < 10; i++) manaBars.Add(CreateManaGraphic(rawType, "Mana " + (i + 1), new Vector2(14 + i * 18.3f, 15), new Vector2(16, 32)));
+            for (int i = 0; i < WizardRules.MaxMana; i++) manaBars.Add(CreateManaGraphic(rawType, "Mana " + (i + 1), new Vector2(14 + i * 18.3f, 15), new Vector2(16, 32)));
             // The holy gauge sits left of the mana box, spanning x from -123 to -18.
             CreateGraphic(rawType, "Holly Flush background", new Vector2(-123, 0), new Vector2(105, 31), new Color(0.06f, 0.06f, 0.06f, 0.9f));
             holyBorder.Add(CreateGraphic(rawType, "Holly Flush bottom border", new Vector2(-123, 0), new Vector2(105, 2), ManaHolyUnready).GetComponent(rawType));
@@ -631,7 +631,7 @@ namespace HostGreatWizard {
                 // Outside a host-run game, every effect is torn down and the session and stage are
                 // cleared, so returning starts fresh.
                 if (!GameManager.instance || !RunManager.instance || SemiFunc.MenuLevel() || !SemiFunc.IsMasterClientOrSingleplayer()) { DestroyChargeEffects(); DestroyGuestChargeCarrier(); ResetHolyField(); DestroyHud(); castInput.Cancel(rules); session = null; stage = null; return; }
-                object nextSession = SemiFunc.IsMultiplayer() ? (object)network.Room : RunManager.instance;
+                object nextSession = SemiFunc.IsMultiplayer() ? network.Room : RunManager.instance;
                 // A new room or run replaces the rules entirely.
                 if (session != nextSession) { session = nextSession; rules = new WizardRules(); castInput.Cancel(rules); DestroyChargeEffects(); DestroyGuestChargeCarrier(); ResetHolyField(); }
                 // A new level generator marks a level change for the same rules.
@@ -716,7 +716,7 @@ namespace HostGreatWizard {
             origin = SpellMuzzle.ForwardOffset(crouching, origin, camera.transform.forward);
             Ray lookRay = camera.ViewportPointToRay(new Vector3(.5f, .5f, 0));
             Vector3 aim = lookRay.origin + lookRay.direction * 50f;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             // Hits are taken nearest first. The first one not belonging to the local player
             // becomes the aim point, otherwise 50 units ahead.
             foreach (var hit in Physics.RaycastAll(lookRay, 50f, mask | LayerMask.GetMask("Enemy"), QueryTriggerInteraction.Ignore).OrderBy(h => h.distance)) {
