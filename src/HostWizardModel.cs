@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using BepInEx;
 
 namespace HostGreatWizard;
 
@@ -175,17 +174,17 @@ internal sealed class NativeNetwork {
     private readonly object all, others;
     internal NativeNetwork() {
         viewType = Type.GetType("Photon.Pun.PhotonView, PhotonUnityNetworking", true);
-        var net = Type.GetType("Photon.Pun.PhotonNetwork, PhotonUnityNetworking", true);
+        var networkType = Type.GetType("Photon.Pun.PhotonNetwork, PhotonUnityNetworking", true);
         viewId = viewType.GetProperty("ViewID");
-        inRoom = net.GetProperty("InRoom", BindingFlags.Public | BindingFlags.Static);
-        room = net.GetProperty("CurrentRoom", BindingFlags.Public | BindingFlags.Static);
-        playerList = net.GetProperty("PlayerList", BindingFlags.Public | BindingFlags.Static);
+        inRoom = networkType.GetProperty("InRoom", BindingFlags.Public | BindingFlags.Static);
+        room = networkType.GetProperty("CurrentRoom", BindingFlags.Public | BindingFlags.Static);
+        playerList = networkType.GetProperty("PlayerList", BindingFlags.Public | BindingFlags.Static);
         actorNumber = playerList?.PropertyType.GetElementType()?.GetProperty("ActorNumber");
         // Single throws unless exactly one RPC(string, RpcTarget, object[]) overload exists.
         rpc = viewType.GetMethods().Single(method => method.Name == "RPC" && method.GetParameters().Length == 3 && method.GetParameters()[0].ParameterType == typeof(string) && method.GetParameters()[1].ParameterType.FullName == "Photon.Pun.RpcTarget" && method.GetParameters()[2].ParameterType == typeof(object[]));
         Type target = rpc.GetParameters()[1].ParameterType;
         all = Enum.Parse(target, "All"); others = Enum.Parse(target, "Others");
-        destroy = net.GetMethod("Destroy", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(GameObject) }, null);
+        destroy = networkType.GetMethod("Destroy", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(GameObject) }, null);
         if (viewId == null || inRoom == null || destroy == null || room == null || actorNumber == null)
             throw new MissingMemberException("Photon RPC/destroy/roster API is unavailable.");
     }
@@ -296,13 +295,13 @@ internal static class PhysicalStaffDamage {
         // never to the collider's own host or in death pits. Otherwise default leaves Restore a
         // no-op.
         if (!SemiFunc.IsMasterClientOrSingleplayer() || !hurt || !enemy || !(bool)HasHealth.GetValue(enemy) || !hurt.enemyLogic || enemy == hurt.enemyHost || hurt.deathPit) return default;
-        WizardStaffHitSource evidence = hurt.GetComponent<WizardStaffHitSource>();
-        if (!evidence || evidence.Ledger == null) return default;
+        WizardStaffHitSource source = hurt.GetComponent<WizardStaffHitSource>();
+        if (!source || source.Ledger == null) return default;
         DamageState state = new DamageState { Active = true, Damage = hurt.enemyDamage, Kill = hurt.enemyKill };
         hurt.enemyKill = false;
         // HashSet.Add returns false on a repeat, so each enemy takes 80 once per ledger and 0
         // after that. Kill is cleared so the hit cannot kill outright.
-        hurt.enemyDamage = evidence.Ledger.HitEnemies.Add(enemy) ? Damage : 0;
+        hurt.enemyDamage = source.Ledger.HitEnemies.Add(enemy) ? Damage : 0;
         return state;
     }
     internal static void Restore(HurtCollider hurt, DamageState state) {
@@ -324,8 +323,8 @@ internal static class SpellMuzzle {
         // origin may hold the head or an unusable hand position.
         origin = hand.position; return Finite(origin) && (origin - head).sqrMagnitude <= 9f;
     }
-    private static bool Finite(Vector3 v) {
-        return !(float.IsNaN(v.x) || float.IsInfinity(v.x) || float.IsNaN(v.y) || float.IsInfinity(v.y) || float.IsNaN(v.z) || float.IsInfinity(v.z));
+    private static bool Finite(Vector3 vector) {
+        return !(float.IsNaN(vector.x) || float.IsInfinity(vector.x) || float.IsNaN(vector.y) || float.IsInfinity(vector.y) || float.IsNaN(vector.z) || float.IsInfinity(vector.z));
     }
 }
 internal sealed class WizardVoidOwner : MonoBehaviour { internal PlayerAvatar Caster; }

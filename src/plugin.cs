@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using PersonalGamepad;
@@ -294,8 +293,8 @@ namespace HostGreatWizard {
                 if (!guestStaffCarrier && Time.unscaledTime >= guestStaffRetryAt) {
                     guestStaffRetryAt = Time.unscaledTime + 10f; PrefabRef prefab = null;
                     foreach (var item in REPOLib.Modules.Items.AllItems) {
-                        if (!item || item.prefab == null || !item.prefab.IsValid()) continue; var go = item.prefab.Prefab;
-                        if (!go || (kind == 0 && !go.GetComponent<ItemStaffTorque>()) || kind == 1 && !go.GetComponent<ItemStaffZeroGravity>() || kind == 2 && !go.GetComponent<ItemStaffVoid>()) continue;
+                        if (!item || item.prefab == null || !item.prefab.IsValid()) continue; var gameObject = item.prefab.Prefab;
+                        if (!gameObject || (kind == 0 && !gameObject.GetComponent<ItemStaffTorque>()) || kind == 1 && !gameObject.GetComponent<ItemStaffZeroGravity>() || kind == 2 && !gameObject.GetComponent<ItemStaffVoid>()) continue;
                         prefab = item.prefab; break;
                     }
                     if (prefab == null) { GuestChargeWarning("Native staff prefab missing; local magic remains available."); return; }
@@ -448,7 +447,7 @@ namespace HostGreatWizard {
         private HostChargeAudio hostChargeAudio;
         private Spell audioSpell;
         private float nextAudioAttempt, nextAudioWarning;
-        private void StopHostChargeAudio() { var player = hostChargeAudio; hostChargeAudio = null; if (player != null) player.Dispose(); }
+        private void StopHostChargeAudio() { var audio = hostChargeAudio; hostChargeAudio = null; if (audio != null) audio.Dispose(); }
         private void UpdateHostChargeAudio(bool allowed, double duration) {
             try {
                 if (!allowed || rules.Charge <= 0 || !rules.CanChargeSelected) { StopHostChargeAudio(); return; }
@@ -589,16 +588,16 @@ namespace HostGreatWizard {
             }
         }
         private GameObject CreateGraphic(Type rawType, string name, Vector2 position, Vector2 size, Color color) {
-            var go = new GameObject(name, typeof(RectTransform));
-            var rect = (RectTransform)go.transform; rect.SetParent(hud.transform, false);
+            var graphicObject = new GameObject(name, typeof(RectTransform));
+            var rect = (RectTransform)graphicObject.transform; rect.SetParent(hud.transform, false);
             rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.zero; rect.localScale = Vector3.one; rect.localRotation = Quaternion.identity; rect.anchoredPosition3D = new Vector3(position.x, position.y, 0); rect.sizeDelta = size;
-            var graphic = go.AddComponent(rawType);
+            var graphic = graphicObject.AddComponent(rawType);
             SetHudProperty(graphic, "texture", Texture2D.whiteTexture);
             SetHudProperty(graphic, "uvRect", new Rect(0, 0, 1, 1));
             SetHudProperty(graphic, "material", null);
             SetHudProperty(graphic, "color", color);
             SetHudProperty(graphic, "raycastTarget", false);
-            return go;
+            return graphicObject;
         }
         private GameObject CreateManaGraphic(Type rawType, string name, Vector2 position, Vector2 size) { var graphic = CreateGraphic(rawType, name, position, size, ManaBlue); manaColorGraphics.Add(graphic.GetComponent(rawType)); return graphic; }
         internal bool PhysicalStaffPowerEnabled { get { return RoleEnabled && WorldReady(); } }
@@ -655,12 +654,12 @@ namespace HostGreatWizard {
                 UpdateGuestChargeEffects(emptyHanded, chargeDuration); UpdateGuestStaffEffects(emptyHanded);
                 UpdateHolyEffects(); UpdateHud(controls);
             }
-            catch (Exception reason) {
+            catch (Exception error) {
                 // After any failure the cast is ended and input cancelled, so no charge or busy
                 // state survives.
                 rules.EndCast(); castInput.Cancel(rules); DestroyChargeEffects(); DestroyGuestChargeCarrier(); ResetHolyField();
                 // Error logs are limited to one every 10 seconds.
-                if (Time.unscaledTime >= nextWarning) { nextWarning = Time.unscaledTime + 10; Logger.LogError("Wizard operation failed: " + reason); }
+                if (Time.unscaledTime >= nextWarning) { nextWarning = Time.unscaledTime + 10; Logger.LogError("Wizard operation failed: " + error); }
             }
         }
         private bool SpellModifierHeld() {
@@ -738,7 +737,7 @@ namespace HostGreatWizard {
             rotation = Quaternion.LookRotation(direction, camera.transform.up);
             return true;
         }
-        private static bool Finite(Vector3 v) { return !float.IsNaN(v.x) && !float.IsInfinity(v.x) && !float.IsNaN(v.y) && !float.IsInfinity(v.y) && !float.IsNaN(v.z) && !float.IsInfinity(v.z); }
+        private static bool Finite(Vector3 vector) { return !float.IsNaN(vector.x) && !float.IsInfinity(vector.x) && !float.IsNaN(vector.y) && !float.IsInfinity(vector.y) && !float.IsNaN(vector.z) && !float.IsInfinity(vector.z); }
         private void CastProjectile() {
             GameObject spawned = null; bool launched = false;
             try {
