@@ -8,14 +8,14 @@ using HostRoleSeries;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
-using static Jobs;
+using static Sessions;
 using static HostGreatWizard.PhysicalStaffDamage;
 using static HostGreatWizard.VoidCasterProtection;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class Rpcs : MonoBehaviour { public int got; void Ping(int value, PhotonMessageInfo info) { got += value; } }
 
-public class Jobs {
+public class Sessions {
     const string Role = "role Great Wizard", Tap = ";key down;key up", Charge = ";look 60;key down;wait 0.4;key up;look 0", Hidden = "HUD: hidden | enemies";
     internal static Session Play(string commands, bool on = true, bool native = true, bool suppress = true, TextWriter log = null, string button = "L1") {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -35,7 +35,7 @@ public class Jobs {
         Assert.Contains(RoleMenu.Roles, r => r.Id == Plugin.Id && r.Name == "Great Wizard"); Assert.True(Harmony.HasAnyPatches(Plugin.Id));
     }
     [Theory, InlineData(true, "role none"), InlineData(true, "unload"), InlineData(false, "")]
-    public void Role_(bool on, string off) {
+    public void RoleOff(bool on, string off) {
         session = Play(Role + ";look 60;key down;wait 0.4", on);
         Assert.Equal(on, session.State().Contains("Roll Loaded"));
         Enter(off + ";wait 0.1"); StateShows(Hidden); Assert.Equal(off != "unload", RoleMenu.Roles.Any(r => r.Id == Plugin.Id));

@@ -187,8 +187,8 @@ public class PhysGrabObject : MonoBehaviour {
     public readonly List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
     public PlayerAvatar lastPlayerGrabbing;
     public Vector3 centerPoint;
-    private Rigidbody rb;
-    private void Awake() { rb = GetComponent<Rigidbody>(); centerPoint = transform.position; }
+    private Rigidbody body;
+    private void Awake() { body = GetComponent<Rigidbody>(); centerPoint = transform.position; }
     // Network spawns may pass a scale as three floats of instantiation data.
     private void Start() {
         var view = GetComponent<PhotonView>(); var data = view ? view.InstantiationData : null;
@@ -221,7 +221,7 @@ public class PhysGrabObject : MonoBehaviour {
     public void GrabPlayerRemoveRPC(int photonViewID, PhotonMessageInfo info) { var grabber = PhysGrabber.FindByViewID(photonViewID); if (grabber) GrabEnded(grabber); }
     public void SetPositionLogic(Vector3 position, Quaternion rotation) {
         transform.position = position; transform.rotation = rotation; centerPoint = position;
-        if (rb) { rb.position = position; rb.rotation = rotation; }
+        if (body) { body.position = position; body.rotation = rotation; }
     }
     public void SetPositionRPC(Vector3 position, Quaternion rotation, PhotonMessageInfo info) { SetPositionLogic(position, rotation); }
 }

@@ -17,10 +17,10 @@ namespace UnityEngine {
         public RectOffset padding = new RectOffset();
         public GUIStyleState normal = new GUIStyleState();
         public GUIStyle() {}
-        public GUIStyle(GUIStyle o) {
-            fontSize = o.fontSize; fontStyle = o.fontStyle; alignment = o.alignment; clipping = o.clipping; wordWrap = o.wordWrap; richText = o.richText;
-            padding = new RectOffset { left = o.padding.left, right = o.padding.right, top = o.padding.top, bottom = o.padding.bottom };
-            normal.textColor = o.normal.textColor;
+        public GUIStyle(GUIStyle other) {
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; clipping = other.clipping; wordWrap = other.wordWrap; richText = other.richText;
+            padding = new RectOffset { left = other.padding.left, right = other.padding.right, top = other.padding.top, bottom = other.padding.bottom };
+            normal.textColor = other.normal.textColor;
         }
     }
 

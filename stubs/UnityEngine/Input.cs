@@ -37,11 +37,11 @@ namespace UnityEngine.InputSystem {
             "leftTrigger", "rightTrigger", "leftStickButton", "rightStickButton", "startButton", "selectButton" }
             .ToDictionary(n => n, n => new ButtonControl(), StringComparer.OrdinalIgnoreCase);
         public static Gamepad current { get; } = new Gamepad();
-        public ButtonControl this[string controlName] => controlName != null && buttons.TryGetValue(controlName, out var b) ? b : null;
+        public ButtonControl this[string controlName] => controlName != null && buttons.TryGetValue(controlName, out var button) ? button : null;
         // Not Unity API: press (true) or release (false) a button.
         public void SetButton(string controlName, bool pressed) => (this[controlName] ?? throw new ArgumentException("Unknown gamepad control: " + controlName)).now = pressed;
-        internal void EndFrame() { foreach (var b in buttons.Values) b.was = b.now; }
-        internal void Release() { foreach (var b in buttons.Values) b.now = b.was = false; }
+        internal void EndFrame() { foreach (var button in buttons.Values) button.was = button.now; }
+        internal void Release() { foreach (var button in buttons.Values) button.now = button.was = false; }
     }
 
     public struct InputBinding { public string effectivePath; }
@@ -57,7 +57,7 @@ namespace UnityEngine.InputSystem {
         static bool Held(string path, bool lastFrame) {
             int slash = path.IndexOf('/');
             string device = path.Substring(0, slash), control = path.Substring(slash + 1);
-            if (device == "<Gamepad>") { var b = Gamepad.current[control]; return b != null && (lastFrame ? b.was : b.now); }
+            if (device == "<Gamepad>") { var button = Gamepad.current[control]; return button != null && (lastFrame ? button.was : button.now); }
             var key = device == "<Mouse>" ? KeyCode.Mouse0 + Array.IndexOf(new[] { "leftButton", "rightButton", "middleButton" }, control)
                 : control == "leftCtrl" ? KeyCode.LeftControl : Enum.Parse<KeyCode>(control, true);
             return Input.Held(key, lastFrame);
